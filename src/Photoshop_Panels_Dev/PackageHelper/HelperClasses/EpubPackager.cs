@@ -67,10 +67,10 @@ namespace PackagerInternal
             try
             {
                 //Get Installation path/current image path
-                appDir = Path.GetDirectoryName((Assembly.GetExecutingAssembly().Location)) + "\\";
+                appDir = Path.GetDirectoryName((Assembly.GetExecutingAssembly().Location)) + "/";
 
-                baseTempDir = Path.GetTempPath() + "QuarkEpubTemp" + "\\";
-                epubTempDir = baseTempDir + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "\\";
+                baseTempDir = Path.GetTempPath() + "QuarkEpubTemp" + "/";
+                epubTempDir = baseTempDir + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "/";
             }
             catch (System.Exception)
             {
@@ -203,33 +203,33 @@ namespace PackagerInternal
         public void CreateBookCover()
         {
             string cover_image = "cover.png";
-            if (File.Exists(sourceDir + "OEBPS\\cover.xhtml"))
+            if (File.Exists(sourceDir + "OEBPS/cover.xhtml"))
             {
-                File.Copy(sourceDir + "OEBPS\\cover.xhtml", epubTempDir + "output\\OEBPS\\cover.xhtml", true);
+                File.Copy(sourceDir + "OEBPS/cover.xhtml", epubTempDir + "output/OEBPS/cover.xhtml", true);
             }
             else
             {
-                File.Copy(appDir + "Templates\\ePub\\cover.xhtml", epubTempDir + "output\\OEBPS\\cover.xhtml", true);
+                File.Copy(appDir + "Templates/ePub/cover.xhtml", epubTempDir + "output/OEBPS/cover.xhtml", true);
             }
 
 
-            if (File.Exists(sourceDir + "OEBPS\\images\\cover.jpg"))
+            if (File.Exists(sourceDir + "OEBPS/images/cover.jpg"))
             {
                 cover_image = "cover.jpg";
             }
-            else if (File.Exists(sourceDir + "OEBPS\\images\\cover.gif"))
+            else if (File.Exists(sourceDir + "OEBPS/images/cover.gif"))
             {
                 cover_image = "cover.gif";
             }
 
-            if (File.Exists(sourceDir + "OEBPS\\images\\" + cover_image)
-                && ImageUtility.IsImageFile(sourceDir + "OEBPS\\images\\" + cover_image))
+            if (File.Exists(sourceDir + "OEBPS/images/" + cover_image)
+                && ImageUtility.IsImageFile(sourceDir + "OEBPS/images/" + cover_image))
             {
-                File.Copy(sourceDir + "OEBPS\\images\\" + cover_image, epubTempDir + "output\\OEBPS\\images\\" + cover_image, true);
+                File.Copy(sourceDir + "OEBPS/images/" + cover_image, epubTempDir + "output/OEBPS/images/" + cover_image, true);
             }
             else
             {
-                File.Copy(appDir + "Templates\\ePub\\cover.png", epubTempDir + "output\\OEBPS\\images\\cover.png", true);
+                File.Copy(appDir + "Templates/ePub/cover.png", epubTempDir + "output/OEBPS/images/cover.png", true);
             }
         }
 
@@ -238,17 +238,17 @@ namespace PackagerInternal
             //Create folder structure
             try
             {
-                Directory.CreateDirectory(epubTempDir + "output" + "\\" + "META-INF");
-                Directory.CreateDirectory(epubTempDir + "output" + "\\" + "OEBPS");
+                Directory.CreateDirectory(epubTempDir + "output" + "/" + "META-INF");
+                Directory.CreateDirectory(epubTempDir + "output" + "/" + "OEBPS");
             }
             catch (System.Exception)
             {
             }
 
             //Copy files
-            if (!File.Exists(epubTempDir + "output" + "\\" + "mimetype"))
+            if (!File.Exists(epubTempDir + "output" + "/" + "mimetype"))
             {
-                using (TextWriter writer = File.CreateText(epubTempDir + "output" + "\\" + "mimetype"))
+                using (TextWriter writer = File.CreateText(epubTempDir + "output" + "/" + "mimetype"))
                 {
                     writer.Write("application/epub+zip");
                     writer.Flush();
@@ -256,13 +256,13 @@ namespace PackagerInternal
                 }
             }
 
-            if (!File.Exists(epubTempDir + "output" + "\\" + "META-INF" + "\\" + "container.xml"))
+            if (!File.Exists(epubTempDir + "output" + "/" + "META-INF" + "/" + "container.xml"))
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.Encoding = new System.Text.UTF8Encoding();
           
-                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "\\" + "META-INF" + "\\" + "container.xml", settings))
+                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "/" + "META-INF" + "/" + "container.xml", settings))
                 {
                     writer.WriteProcessingInstruction("xml", "version=\"1.0\" encoding=\"utf-8\"");
                     writer.WriteStartElement("container", "urn:oasis:names:tc:opendocument:xmlns:container");
@@ -280,14 +280,14 @@ namespace PackagerInternal
                     writer.Close();
                 }
             }
-            if (ePubVersion < 3 && !File.Exists(epubTempDir + "output" + "\\" + "META-INF" + "\\" + "com.apple.ibooks.display-options.xml"))
+            if (ePubVersion < 3 && !File.Exists(epubTempDir + "output" + "/" + "META-INF" + "/" + "com.apple.ibooks.display-options.xml"))
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.Encoding = new System.Text.UTF8Encoding();
            
 
-                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "\\" + "META-INF" + "\\" + "com.apple.ibooks.display-options.xml", settings))
+                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "/" + "META-INF" + "/" + "com.apple.ibooks.display-options.xml", settings))
                 {
                     writer.WriteProcessingInstruction("xml", "version=\"1.0\" encoding=\"utf-8\"");
                     writer.WriteStartElement("display_options");
@@ -307,7 +307,7 @@ namespace PackagerInternal
 
         public void CreateContentOPF(ePubSettings ePubsetting)
         {
-            if (!File.Exists(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "content.opf"))
+            if (!File.Exists(epubTempDir + "output" + "/" + "OEBPS" + "/" + "content.opf"))
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
@@ -320,7 +320,7 @@ namespace PackagerInternal
                 try
                 {
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(MetaDataReader));
-                    TextReader tw = new StreamReader(sourceDir + "OEBPS" + "\\" + "Metadata.xml");
+                    TextReader tw = new StreamReader(sourceDir + "OEBPS" + "/" + "Metadata.xml");
                     metaData = (MetaDataReader)xs.Deserialize(tw);
                     tw.Close();
 
@@ -336,7 +336,7 @@ namespace PackagerInternal
 
                 ExportContext expContext = (ExportContext)ePubsetting.mExportAsType;
 
-                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "content.opf", settings))
+                using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "/" + "OEBPS" + "/" + "content.opf", settings))
                 {
                     writer.WriteProcessingInstruction("xml", "version=\"1.0\" encoding=\"utf-8\"");
                     writer.WriteStartElement("package", "http://www.idpf.org/2007/opf");
@@ -666,16 +666,16 @@ namespace PackagerInternal
 
                     string cover_image = "cover.png";
 
-                    if (File.Exists(sourceDir + "OEBPS\\images\\cover.jpg"))
+                    if (File.Exists(sourceDir + "OEBPS/images/cover.jpg"))
                     {
                         cover_image = "cover.jpg";
                     }
-                    else if (File.Exists(sourceDir + "OEBPS\\images\\cover.gif"))
+                    else if (File.Exists(sourceDir + "OEBPS/images/cover.gif"))
                     {
                         cover_image = "cover.gif";
                     }
 
-                    string cover_media_type = mimeHash[Path.GetExtension(sourceDir + "OEBPS\\images\\" + cover_image).ToLower()] as string;
+                    string cover_media_type = mimeHash[Path.GetExtension(sourceDir + "OEBPS/images/" + cover_image).ToLower()] as string;
 
                     //Write item for cover image
                     writer.WriteStartElement("item");
@@ -692,7 +692,7 @@ namespace PackagerInternal
 
                     //nav
                
-                    if(File.Exists(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "nav.xhtml"))
+                    if(File.Exists(epubTempDir + "output" + "/" + "OEBPS" + "/" + "nav.xhtml"))
                     {
                         writer.WriteStartElement("item");
                         writer.WriteAttributeString("id", "nav");
@@ -720,7 +720,7 @@ namespace PackagerInternal
                         writer.WriteEndElement();
                     }
 
-                    string[] allFiles = Directory.GetFiles(epubTempDir + "output" + "\\" + "OEBPS", "*", SearchOption.AllDirectories);
+                    string[] allFiles = Directory.GetFiles(epubTempDir + "output" + "/" + "OEBPS", "*", SearchOption.AllDirectories);
                     int numberOfPages = 0;
                     foreach (string file in allFiles)
                     {
@@ -728,7 +728,7 @@ namespace PackagerInternal
                         string idString =   "navpoint-" + 
                                             Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
 
-                        string href = FileUtility.GetRelativePath(file, "" + epubTempDir + "output" + "\\" + "OEBPS" + "\\");
+                        string href = FileUtility.GetRelativePath(file, "" + epubTempDir + "output" + "/" + "OEBPS" + "/");
                         
                         if (fileName.StartsWith("Flow_".ToLower()) && fileName.EndsWith("xhtml".ToLower()))
                         {
@@ -790,7 +790,7 @@ namespace PackagerInternal
                     
                     //Include table of contents (nav.xhtml)
                     if (ePubsetting.mExportAsFixedLayout == 0 
-                        && File.Exists(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "nav.xhtml"))
+                        && File.Exists(epubTempDir + "output" + "/" + "OEBPS" + "/" + "nav.xhtml"))
                     {                        
                         writer.WriteStartElement("itemref");
                         writer.WriteAttributeString("idref", "nav");
@@ -840,7 +840,7 @@ namespace PackagerInternal
                     writer.WriteEndAttribute();
                     writer.WriteEndElement();
 
-                    if (File.Exists(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "nav.xhtml"))
+                    if (File.Exists(epubTempDir + "output" + "/" + "OEBPS" + "/" + "nav.xhtml"))
                     {
                         writer.WriteStartElement("reference");
                         writer.WriteAttributeString("href", "nav.xhtml");
@@ -864,9 +864,9 @@ namespace PackagerInternal
             string tempZipFilePath = epubTempDir + Path.GetFileName(destFileName);
             ZipStorer zp = ZipStorer.Create(tempZipFilePath, "");
             zp.EncodeUTF8 = true;
-            zp.AddFile(ZipStorer.Compression.Store, epubTempDir + "output" + "\\" + "mimetype", "mimetype", "");
+            zp.AddFile(ZipStorer.Compression.Store, epubTempDir + "output" + "/" + "mimetype", "mimetype", "");
 
-            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output\\META-INF"))
+            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/META-INF"))
             {
                 if (File.Exists(currentFile))
                 {
@@ -874,7 +874,7 @@ namespace PackagerInternal
                 }
             }
 
-            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output\\OEBPS"))
+            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/OEBPS"))
             {
                 if (File.Exists(currentFile))
                 {
@@ -882,7 +882,7 @@ namespace PackagerInternal
                 }
             }
 
-            CopyImagesDir(zp, epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "images");
+            CopyImagesDir(zp, epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
 
             zp.Close();
             File.Copy(tempZipFilePath, destDir + destFileName, true);
@@ -892,7 +892,7 @@ namespace PackagerInternal
         {
             string[] allFiles = Directory.GetFileSystemEntries(sourceDirectory);
             string basePath = "OEBPS\\images\\";
-            int index = sourceDirectory.IndexOf("OEBPS\\images");
+            int index = sourceDirectory.IndexOf("OEBPS" + Path.DirectorySeparatorChar + "images");
             try
             {
                 basePath = sourceDirectory.Substring(index);                
@@ -959,7 +959,7 @@ namespace PackagerInternal
                 string newName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
                 string ext = Path.GetExtension(asset);
                 StringBuilder sb = new StringBuilder(path);
-                sb.Append("\\q" + newName);
+                sb.Append("/q" + newName);
                 if (ext.Length > 0) {
                     sb.Append(ext);
                 }
@@ -974,7 +974,7 @@ namespace PackagerInternal
                     for (int i=0; i<originalAssetArray.Count;i++) {
                         string val = (string)originalAssetArray[i];
                         if (val.Equals(asset)) {
-                            StringBuilder assetPathSB = new StringBuilder("images\\");
+                            StringBuilder assetPathSB = new StringBuilder("images/");
                             assetPathSB.Append(Path.GetFileName(sb.ToString()));
                             originalAssetArray[i] = assetPathSB.ToString();
                             wasFound = true;
@@ -1017,7 +1017,7 @@ namespace PackagerInternal
                     if (type == ePubHTMLParser.eMediaType.kVideo) {
                         //special case.. need source 
 					    Hashtable parms = new Hashtable();
-					    StringBuilder sb = new StringBuilder(epubTempDir + "output" + "\\" + "OEBPS" + "\\");
+					    StringBuilder sb = new StringBuilder(epubTempDir + "output" + "/" + "OEBPS" + "/");
                         sb.Append(assets[0]);
                         parms.Add(ePubHTMLParser.ePropertyNames.kElementSource, assets[0]);
 					    html.UpdateVideoTagAttributesForBoxID(parms, box);
@@ -1042,11 +1042,11 @@ namespace PackagerInternal
         public void CopyResources(ePubSettings ePubsetting)
         {
             //Create images folder & copy images into the directory
-            if (!Directory.Exists(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "images"))
+            if (!Directory.Exists(epubTempDir + "output" + "/" + "OEBPS" + "/" + "images"))
             {
-                Directory.CreateDirectory(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "images");
+                Directory.CreateDirectory(epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
             }
-            FileUtility.CopyDirectory(sourceDir + "OEBPS\\images", epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "images", false);
+            FileUtility.CopyDirectory(sourceDir + "OEBPS/images", epubTempDir + "output" + "/" + "OEBPS" + "/" + "images", false);
             
             // copy flow units and stylesheets to output/OEBPS            
             if(Directory.Exists(sourceDir + "OEBPS"))
@@ -1056,7 +1056,7 @@ namespace PackagerInternal
                     String filePart = Path.GetFileName(fileName);
                     if (filePart.StartsWith("Flow_") && filePart.EndsWith("xhtml"))
                     {
-                        String newPath = epubTempDir + "output" + "\\" + "OEBPS" + "\\" + Path.GetFileName(fileName);
+                        String newPath = epubTempDir + "output" + "/" + "OEBPS" + "/" + Path.GetFileName(fileName);
                         File.Copy(fileName, newPath, true);
                         if (ePubsetting.mExportAsFixedLayout==0) { //Non fixed layout requires updates
                             this.UpdateInteractiveAssetsInFileAtPath(newPath); 
@@ -1064,34 +1064,34 @@ namespace PackagerInternal
                     }
                     else if (filePart.EndsWith("css"))
                     {
-                        String newPath = epubTempDir + "output" + "\\" + "OEBPS" + "\\" + Path.GetFileName(fileName);
+                        String newPath = epubTempDir + "output" + "/" + "OEBPS" + "/" + Path.GetFileName(fileName);
                         File.Copy(fileName, newPath, true);
                     }
                 }
             }
             if (File.Exists(ePubsetting.mTOCPath))
             {
-                File.Copy(ePubsetting.mTOCPath, epubTempDir + "output\\OEBPS\\toc.css", true);
+                File.Copy(ePubsetting.mTOCPath, epubTempDir + "output/OEBPS/toc.css", true);
             }
         }
 
         public void CreateTableOfContents(uint version)
         {
-            if (File.Exists(sourceDir + "OEBPS\\nav.xhtml"))
+            if (File.Exists(sourceDir + "OEBPS/nav.xhtml"))
             {
-                File.Copy(sourceDir + "OEBPS\\nav.xhtml", epubTempDir + "output\\OEBPS\\nav.xhtml", true);
+                File.Copy(sourceDir + "OEBPS/nav.xhtml", epubTempDir + "output/OEBPS/nav.xhtml", true);
             }
             
-            if (File.Exists(sourceDir + "OEBPS\\toc.ncx"))
+            if (File.Exists(sourceDir + "OEBPS/toc.ncx"))
             {
-                File.Copy(sourceDir + "OEBPS\\toc.ncx", epubTempDir + "output\\OEBPS\\toc.ncx", true);
+                File.Copy(sourceDir + "OEBPS/toc.ncx", epubTempDir + "output/OEBPS/toc.ncx", true);
                 return;
             }
             
             XmlWriterSettings settings = new XmlWriterSettings();
             settings.Indent = true;
             settings.Encoding = new System.Text.UTF8Encoding();
-            using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "toc.ncx", settings))
+            using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "/" + "OEBPS" + "/" + "toc.ncx", settings))
             {
                 
                 writer.WriteProcessingInstruction("xml", "version=\"1.0\" encoding=\"utf-8\"");
@@ -1172,7 +1172,7 @@ namespace PackagerInternal
             settings.Indent = true;
             settings.Encoding = new System.Text.UTF8Encoding();
  
-            using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "\\" + "OEBPS" + "\\" + "blankpage.xhtml", settings))
+            using (XmlWriter writer = XmlWriter.Create(epubTempDir + "output" + "/" + "OEBPS" + "/" + "blankpage.xhtml", settings))
             {
                
                 writer.WriteStartElement("html", "http://www.w3.org/1999/xhtml");

@@ -164,7 +164,7 @@ namespace PackagerInternal
                 zipEntries = new Dictionary<uint, string>();
                 foreach (ZipStorer.ZipFileEntry entry in xps_parts)
                 {
-                    if (!IsInsideFolder(tempDir + "MirevexTemp\\xpsTemp\\", tempDir + "MirevexTemp\\xpsTemp\\" + entry.FilenameInZip))
+                    if (!IsInsideFolder(tempDir + "MirevexTemp/xpsTemp/", tempDir + "MirevexTemp/xpsTemp/" + entry.FilenameInZip))
                     {
                         Console.WriteLine("Skipping entry: " + entry.FilenameInZip);
                         continue;
@@ -173,18 +173,18 @@ namespace PackagerInternal
                     // Extract [Content_Types].xml
                     if (entry.FilenameInZip.ToLower().Contains("[Content_Types].xml".ToLower()))
                     {
-                        zip.ExtractFile(entry, tempDir + "MirevexTemp\\xpsTemp\\" + entry.FilenameInZip);
+                        zip.ExtractFile(entry, tempDir + "MirevexTemp/xpsTemp/" + entry.FilenameInZip);
                     }
                     // Extract resources
                     if (entry.FilenameInZip.ToLower().Contains("Resources/".ToLower()))
                     {
-                        zip.ExtractFile(entry, tempDir + "MirevexTemp\\xpsTemp\\" + entry.FilenameInZip);
+                        zip.ExtractFile(entry, tempDir + "MirevexTemp/xpsTemp/" + entry.FilenameInZip);
                     }
 
                     // Extract pages
                     if (entry.FilenameInZip.ToLower().Contains("Documents/1/Pages/".ToLower()))
                     {
-                        zip.ExtractFile(entry, tempDir + "MirevexTemp\\xpsTemp\\" + entry.FilenameInZip);
+                        zip.ExtractFile(entry, tempDir + "MirevexTemp/xpsTemp/" + entry.FilenameInZip);
                     }
 
                 }
@@ -217,9 +217,9 @@ namespace PackagerInternal
 
         private void CheckIfAnyImageHasAlpha()
         {
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Resources"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\Resources");
+                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
 
                 foreach (string imageFileName in fileSystemEntries)
                 {
@@ -236,9 +236,9 @@ namespace PackagerInternal
         private void ConvertResources()
         {
             Console.WriteLine("3. Compressing resources...");
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Resources"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\Resources");
+                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
 
                 foreach (string imageFileName in fileSystemEntries)
                 {
@@ -247,7 +247,7 @@ namespace PackagerInternal
                         if (someImageHasAlpha)
                         {
                             
-                            string newImageFileName = Path.GetDirectoryName(imageFileName) + "\\" + Path.GetFileNameWithoutExtension(imageFileName) + ".png";
+                            string newImageFileName = Path.GetDirectoryName(imageFileName) + "/" + Path.GetFileNameWithoutExtension(imageFileName) + ".png";
                             if (ImageUtility.ConvertTiffToPng(imageFileName, newImageFileName))
                             {
                                 imagesConverted.Add(Path.GetFileName(imageFileName), Path.GetFileName(newImageFileName));
@@ -267,7 +267,7 @@ namespace PackagerInternal
                         else
                         {
                             
-                            string newImageFileName = Path.GetDirectoryName(imageFileName) + "\\" + Path.GetFileNameWithoutExtension(imageFileName) + ".jpg";
+                            string newImageFileName = Path.GetDirectoryName(imageFileName) + "/" + Path.GetFileNameWithoutExtension(imageFileName) + ".jpg";
                             if (ImageUtility.ConvertTiffToJpeg(imageFileName, newImageFileName, compressionLevel))
                             {
                                 imagesConverted.Add(Path.GetFileName(imageFileName), Path.GetFileName(newImageFileName));
@@ -296,12 +296,12 @@ namespace PackagerInternal
         {
             Console.WriteLine("4. Modifying xps mappings...");
 
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
             {
                 UTF8Encoding utf8 = new UTF8Encoding(false); // mark as not requiring Preamble
 
                 // for files in [Content_Types].xml
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml");
+                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 foreach (string currentFile in fileSystemEntries)
                 {
                     StreamReader sr = new StreamReader(currentFile, utf8);
@@ -332,12 +332,12 @@ namespace PackagerInternal
                 }
             }
 
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages"))
             {
                 UTF8Encoding utf8 = new UTF8Encoding(false); // mark as not requiring Preamble
 
                 // for files in Documents/1/Pages directory
-                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages","*",SearchOption.AllDirectories);
+                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages","*",SearchOption.AllDirectories);
                 foreach (string currentFile in fileSystemEntries)
                 {
                     StreamReader sr = new StreamReader(currentFile,utf8);
@@ -403,18 +403,18 @@ namespace PackagerInternal
             ZipStorer zip = ZipStorer.Open(xpsFile, FileAccess.Write);
             zip.EncodeUTF8 = true;
 
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml");
+                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 
                 foreach (string imageFileName in fileSystemEntries)
                 {
                     zip.AddFile(ZipStorer.Compression.Store, imageFileName, "[Content_Types].xml/"+Path.GetFileName(imageFileName), "");
                 }
             }
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Resources"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\Resources");
+                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
                 
                 foreach (string imageFileName in fileSystemEntries)
                 {
@@ -424,20 +424,20 @@ namespace PackagerInternal
             }
             
             
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages"))
             {
                 // add pages
-                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages","*",SearchOption.TopDirectoryOnly);
+                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages","*",SearchOption.TopDirectoryOnly);
                 foreach (string imageFileName in fileSystemEntries)
                 {
 
                     zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/" + Path.GetFileName(imageFileName), "");
                 }
             }
-            if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages\\_rels"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels"))
             {
                 // add pages rels
-                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp\\xpsTemp\\Documents\\1\\Pages\\_rels", "*", SearchOption.TopDirectoryOnly);
+                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels", "*", SearchOption.TopDirectoryOnly);
                 foreach (string imageFileName in fileSystemEntries)
                 {
                     zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/_rels/" + Path.GetFileName(imageFileName), "");
@@ -471,10 +471,10 @@ namespace PackagerInternal
                 string newFilterTempFile = "";
                 string newLastPieceTempFile = "";
 
-                bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml");
-                if (Directory.Exists(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml"))
+                bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
                 {
-                    string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp\\xpsTemp\\[Content_Types].xml");
+                    string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                     foreach (string fileEntryName in fileSystemEntries)
                     {
                         if (Regex.IsMatch(fileEntryName, pattern, RegexOptions.IgnoreCase))
@@ -506,18 +506,18 @@ namespace PackagerInternal
                                     Console.WriteLine("New file is: " + newFilterTempFile);
                                     Console.WriteLine("New last piece is: " + newLastPieceTempFile);
 
-                                    File.Copy((String)fileEntryName, Path.GetDirectoryName(fileEntryName) + "\\" + newLastPieceTempFile,true);
+                                    File.Copy((String)fileEntryName, Path.GetDirectoryName(fileEntryName) + "/" + newLastPieceTempFile,true);
                                     File.Delete((String)fileEntryName);
 
                                     // Last add new piece reference
                                     // delete temp file if it already exists
-                                    if (File.Exists(Path.GetDirectoryName(fileEntryName) + "\\" + newFilterTempFile))
+                                    if (File.Exists(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile))
                                     {
-                                        File.Delete(Path.GetDirectoryName(fileEntryName) + "\\" + newFilterTempFile);
+                                        File.Delete(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile);
                                     }
 
                                     // create new temp file
-                                    TextWriter tw = new StreamWriter(Path.GetDirectoryName(fileEntryName) + "\\" + newFilterTempFile,true,utf8);
+                                    TextWriter tw = new StreamWriter(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile,true,utf8);
                                     
                                     foreach (KeyValuePair<string, string> contentPart in registeredFileTypes)
                                     {

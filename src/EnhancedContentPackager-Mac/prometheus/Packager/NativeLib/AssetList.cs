@@ -29,9 +29,9 @@ namespace PackagerInternal
         {
             try
             {
-                appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\";
-                baseTempDir = Path.GetTempPath() + "AlrarixAssetTemp\\";
-                assetTempDir = baseTempDir + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "\\";
+                appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/";
+                baseTempDir = Path.GetTempPath() + "AlrarixAssetTemp/";
+                assetTempDir = baseTempDir + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "/";
             }
             catch (Exception)
             {
@@ -138,15 +138,15 @@ namespace PackagerInternal
                             {
                                 string magicfilename = randNames[assetPath].ToString();
                                 string renamedVideo = magicfilename + Path.GetExtension(assetPath);
-                                if (File.Exists(assetTempDir + "KNFB\\EnhancedContent\\VideoAssets\\" + magicfilename + "\\" + renamedVideo) == false)
+                                if (File.Exists(assetTempDir + "KNFB/EnhancedContent/VideoAssets/" + magicfilename + "/" + renamedVideo) == false)
                                 {
-                                    Directory.CreateDirectory(assetTempDir + "KNFB\\EnhancedContent\\VideoAssets\\" + magicfilename);
-                                    File.Copy(assetPath, assetTempDir + "KNFB\\EnhancedContent\\VideoAssets\\" + magicfilename + "\\" + renamedVideo, true);
+                                    Directory.CreateDirectory(assetTempDir + "KNFB/EnhancedContent/VideoAssets/" + magicfilename);
+                                    File.Copy(assetPath, assetTempDir + "KNFB/EnhancedContent/VideoAssets/" + magicfilename + "/" + renamedVideo, true);
                                 }
                                 string previewImage;
                                 if (File.Exists(item.previewImage) == true)
                                 {
-                                    File.Copy(item.previewImage, assetTempDir + "KNFB\\EnhancedContent\\VideoAssets\\" + magicfilename + "\\" + Path.GetFileName(item.previewImage), true);
+                                    File.Copy(item.previewImage, assetTempDir + "KNFB/EnhancedContent/VideoAssets/" + magicfilename + "/" + Path.GetFileName(item.previewImage), true);
                                     previewImage = "VideoAssets/" + magicfilename + "/" + Path.GetFileName(item.previewImage);
                                 }
                                 else
@@ -179,17 +179,17 @@ namespace PackagerInternal
                                     }
                                     if (isAnImageFolder)
                                     {
-                                        if (!File.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideshow + ".html"))
+                                        if (!File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideshow + ".html"))
                                         {
-                                            FileUtility.CopyDirectory(assetPath, assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideshow, true);
-                                            string imageFolder = assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideshow;
-                                            File.Copy(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\SlideViewer.html", assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideshow + ".html", true);
+                                            FileUtility.CopyDirectory(assetPath, assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideshow, true);
+                                            string imageFolder = assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideshow;
+                                            File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/SlideViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideshow + ".html", true);
                                             if (Directory.Exists(imageFolder))
                                             {
                                                 string[] slideImages;
                                                 foreach (string image in Directory.GetFiles(imageFolder))
                                                 {
-                                                    File.Move(image, Path.GetDirectoryName(image) + "\\" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(image));
+                                                    File.Move(image, Path.GetDirectoryName(image) + "/" + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + Path.GetExtension(image));
                                                 }
                                                 slideImages = Directory.GetFiles(imageFolder);
                                                 string imageNamesText = "";
@@ -197,7 +197,7 @@ namespace PackagerInternal
                                                 {
                                                     imageNamesText += "<a href=\"#\"><img src=\"" + slideshow + "/" + Path.GetFileName(image) + "\" title=\"\"/></a>";
                                                 }
-                                                FileUtility.ReplaceInFile(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideshow + ".html", "#IMAGENAMES#", imageNamesText);
+                                                FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideshow + ".html", "#IMAGENAMES#", imageNamesText);
                                             }
                                         }
                                         MapAssetToBlio(item, "OverlayAssets/Slideshow/" + slideshow + ".html");
@@ -212,17 +212,17 @@ namespace PackagerInternal
                                         MapAssetToBlio(item, "OverlayAssets/Slideshow/" + slideShowFolder + ".html");
                                         slideshowAssetsFound = true;
                                     }
-                                    if (!File.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideShowFolder + ".html"))
+                                    if (!File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html"))
                                     {
-                                        Directory.CreateDirectory(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideShowFolder);
-                                        File.Copy(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\SlideViewer.html", assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideShowFolder + ".html", true);
+                                        Directory.CreateDirectory(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder);
+                                        File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/SlideViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", true);
                                     }
                                     string renamedimage = randNames[assetPath].ToString() + Path.GetExtension(assetPath);
-                                    File.Copy(assetPath, assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideShowFolder + "\\" + renamedimage, true);
+                                    File.Copy(assetPath, assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + "/" + renamedimage, true);
                                     imageRefs += "<a href=\"#\"><img src=\"" + slideShowFolder + "/" + renamedimage + "\" title=\"\"/></a>";
                                     if (i == count)
                                     {
-                                        FileUtility.ReplaceInFile(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\" + slideShowFolder + ".html", "#IMAGENAMES#", imageRefs);
+                                        FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", "#IMAGENAMES#", imageRefs);
                                     }
                                 }
                             }
@@ -236,10 +236,10 @@ namespace PackagerInternal
                             try
                             {
                                 string url_magicfilename = randNames[assetPath].ToString();
-                                if (File.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + url_magicfilename + ".html") == false)
+                                if (File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + url_magicfilename + ".html") == false)
                                 {
-                                    File.Copy(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\HtmlViewer.html", assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + url_magicfilename + ".html", true);
-                                    FileUtility.ReplaceInFile(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + url_magicfilename + ".html", "#URL#", assetPath);
+                                    File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/HtmlViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + url_magicfilename + ".html", true);
+                                    FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + url_magicfilename + ".html", "#URL#", assetPath);
                                 }
                                 MapAssetToBlio(item, "OverlayAssets/Html/" + url_magicfilename + ".html");
                                 htmlUrlAssetsFound = true;
@@ -256,18 +256,18 @@ namespace PackagerInternal
                                 string embedded_magicfilename = randNames[assetPath].ToString();
                                 if (Path.GetExtension(assetPath).ToLower() == ".html" || Path.GetExtension(assetPath).ToLower() == ".htm")
                                 {
-                                    if (File.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + embedded_magicfilename + ".html") == false)
+                                    if (File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + embedded_magicfilename + ".html") == false)
                                     {
                                         if (item.exportParentFolder != null && item.exportParentFolder.ToLower() == "true")
                                         {
-                                            FileUtility.CopyDirectory(Path.GetDirectoryName(assetPath), assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + embedded_magicfilename, false);
+                                            FileUtility.CopyDirectory(Path.GetDirectoryName(assetPath), assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + embedded_magicfilename, false);
                                         }
                                         else
                                         {
-                                            FileUtility.CopyFile(assetPath, assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + embedded_magicfilename);
+                                            FileUtility.CopyFile(assetPath, assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + embedded_magicfilename);
                                         }
-                                        File.Copy(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\HtmlViewer.html", assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + embedded_magicfilename + ".html", true);
-                                        FileUtility.ReplaceInFile(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\" + embedded_magicfilename + ".html", "#URL#", embedded_magicfilename + "/" + Path.GetFileName(assetPath));
+                                        File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/HtmlViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + embedded_magicfilename + ".html", true);
+                                        FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/" + embedded_magicfilename + ".html", "#URL#", embedded_magicfilename + "/" + Path.GetFileName(assetPath));
                                     }
                                     MapAssetToBlio(item, "OverlayAssets/Html/" + embedded_magicfilename + ".html");
                                     htmlEmbeddedAssetsFound = true;
@@ -285,9 +285,9 @@ namespace PackagerInternal
             if (videoAssetsFound == false && slideshowAssetsFound == false && htmlUrlAssetsFound == false && htmlEmbeddedAssetsFound == false)
             {
                 Console.WriteLine("No assets found!");
-                if (Directory.Exists(assetTempDir + "KNFB\\EnhancedContent"))
+                if (Directory.Exists(assetTempDir + "KNFB/EnhancedContent"))
                 {
-                    Directory.Delete(assetTempDir + "KNFB\\EnhancedContent", true);
+                    Directory.Delete(assetTempDir + "KNFB/EnhancedContent", true);
                 }
                 return;
             }
@@ -295,25 +295,25 @@ namespace PackagerInternal
             {
                 if (slideshowAssetsFound == false)
                 {
-                    if (Directory.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow"))
+                    if (Directory.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow"))
                     {
-                        Directory.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow", true);
+                        Directory.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow", true);
                     }
                 }
                 else
                 {
-                    File.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Slideshow\\SlideViewer.html");
+                    File.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/SlideViewer.html");
                 }
                 if (htmlUrlAssetsFound == false && htmlEmbeddedAssetsFound == false)
                 {
-                    if (Directory.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html"))
+                    if (Directory.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html"))
                     {
-                        Directory.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html", true);
+                        Directory.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html", true);
                     }
                 }
                 else
                 {
-                    File.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Html\\HtmlViewer.html");
+                    File.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Html/HtmlViewer.html");
                 }
             }
         }
@@ -355,7 +355,7 @@ namespace PackagerInternal
                     {
                         continue;
                     }
-                    int i = flowFile.IndexOf("Flow\\");
+                    int i = flowFile.IndexOf("Flow" + Path.DirectorySeparatorChar);
                     try
                     {
                         string result = flowFile.Substring(i);
@@ -432,7 +432,7 @@ namespace PackagerInternal
                     {
                         continue;
                     }
-                    int i = kNFBFile.IndexOf("KNFB\\");
+                    int i = kNFBFile.IndexOf("KNFB" + Path.DirectorySeparatorChar);
                     try
                     {
                         string result = kNFBFile.Substring(i);
@@ -484,12 +484,12 @@ namespace PackagerInternal
 
             string lastOverlayId = "";
             UTF8Encoding utf8WithoutBom = new UTF8Encoding(false);//Otherwise File.Copy will fail.
-            if (File.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayContent.xml") == false)
+            if (File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayContent.xml") == false)
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.Encoding = utf8WithoutBom;
-                using (XmlWriter writer = XmlWriter.Create(assetTempDir + "KNFB\\EnhancedContent\\OverlayContent.xml", settings))
+                using (XmlWriter writer = XmlWriter.Create(assetTempDir + "KNFB/EnhancedContent/OverlayContent.xml", settings))
                 {
                     writer.WriteProcessingInstruction("xml", "version=\"1.0\"");
                     writer.WriteStartElement("EnhancedOverlayinfos");
@@ -515,7 +515,7 @@ namespace PackagerInternal
             else
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(assetTempDir + "KNFB\\EnhancedContent\\OverlayContent.xml");
+                doc.Load(assetTempDir + "KNFB/EnhancedContent/OverlayContent.xml");
                 lastOverlayId = doc.GetElementsByTagName("EnhancedOverlayinfo").Count.ToString();
                 XmlElement newEnhancedOverlayInfo = doc.CreateElement("EnhancedOverlayinfo");
                 XmlAttribute pageNoAttr = doc.CreateAttribute("PageNo"); pageNoAttr.InnerText = pageNo.ToString(); newEnhancedOverlayInfo.Attributes.Append(pageNoAttr);
@@ -533,7 +533,7 @@ namespace PackagerInternal
                 XmlAttribute visualStateAttr = doc.CreateAttribute("VisualState"); visualStateAttr.InnerText = "Visible"; newEnhancedOverlayInfo.Attributes.Append(visualStateAttr);
                 doc.DocumentElement.FirstChild.AppendChild(newEnhancedOverlayInfo);
                 XmlWriterSettings settings = new XmlWriterSettings();
-                XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB\\EnhancedContent\\OverlayContent.xml",
+                XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB/EnhancedContent/OverlayContent.xml",
                     utf8WithoutBom);
                 xtw.Formatting = Formatting.Indented;
                 doc.Save(xtw);
@@ -565,12 +565,12 @@ namespace PackagerInternal
 
             string lastVideoId = "";
             UTF8Encoding utf8WithoutBom = new UTF8Encoding(false);//Otherwise File.Copy will fail.
-            if (File.Exists(assetTempDir + "KNFB\\EnhancedContent\\VideoContent.xml") == false)
+            if (File.Exists(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml") == false)
             {
                 XmlWriterSettings settings = new XmlWriterSettings();
                 settings.Indent = true;
                 settings.Encoding = utf8WithoutBom;
-                using (XmlWriter writer = XmlWriter.Create(assetTempDir + "KNFB\\EnhancedContent\\VideoContent.xml", settings))
+                using (XmlWriter writer = XmlWriter.Create(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml", settings))
                 {
                     writer.WriteProcessingInstruction("xml", "version=\"1.0\"");
                     writer.WriteStartElement("Videoinfos");
@@ -591,7 +591,7 @@ namespace PackagerInternal
             else
             {
                 XmlDocument doc = new XmlDocument();
-                doc.Load(assetTempDir + "KNFB\\EnhancedContent\\VideoContent.xml");
+                doc.Load(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml");
                 lastVideoId = doc.GetElementsByTagName("Videoinfo").Count.ToString();
                 XmlElement newEnhancedOverlayInfo = doc.CreateElement("Videoinfo");
                 XmlAttribute pageNoAttr = doc.CreateAttribute("Page"); pageNoAttr.InnerText = pageNo.ToString(); newEnhancedOverlayInfo.Attributes.Append(pageNoAttr);
@@ -604,7 +604,7 @@ namespace PackagerInternal
                 XmlAttribute coverImageUriAttr = doc.CreateAttribute("CoverImageUri"); coverImageUriAttr.InnerText = previewImage; newEnhancedOverlayInfo.Attributes.Append(coverImageUriAttr);
                 doc.DocumentElement.FirstChild.AppendChild(newEnhancedOverlayInfo);
                 XmlWriterSettings settings = new XmlWriterSettings();
-                XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB\\EnhancedContent\\VideoContent.xml",
+                XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml",
                     utf8WithoutBom);
                 xtw.Formatting = Formatting.Indented;
                 doc.Save(xtw);
@@ -630,20 +630,20 @@ namespace PackagerInternal
             //Create new asset temp directory and copy templates in place.
             try
             {
-                Directory.CreateDirectory(assetTempDir + "KNFB\\EnhancedContent\\VideoAssets");
-                Directory.CreateDirectory(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets");
+                Directory.CreateDirectory(assetTempDir + "KNFB/EnhancedContent/VideoAssets");
+                Directory.CreateDirectory(assetTempDir + "KNFB/EnhancedContent/OverlayAssets");
                 if (Directory.Exists(AssetList.appDir + "Templates") == true)
                 {
                     try
                     {
-                        FileUtility.CopyDirectory(AssetList.appDir + "Templates", assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets", false);
-                        if (Directory.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\ePub"))
+                        FileUtility.CopyDirectory(AssetList.appDir + "Templates", assetTempDir + "KNFB/EnhancedContent/OverlayAssets", false);
+                        if (Directory.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/ePub"))
                         {
-                            Directory.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\ePub", true);
+                            Directory.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/ePub", true);
                         }
-                        if (Directory.Exists(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Video"))
+                        if (Directory.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Video"))
                         {
-                            Directory.Delete(assetTempDir + "KNFB\\EnhancedContent\\OverlayAssets\\Video", true);
+                            Directory.Delete(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Video", true);
                         }
                     }
                     catch (Exception e)

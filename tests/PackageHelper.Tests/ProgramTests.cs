@@ -1,0 +1,15 @@
+using System.IO;
+using Xunit;
+
+namespace PackageHelper.Tests
+{
+    public class ProgramTests
+    {
+        [Fact]
+        public void EpubWithoutAssetListReturnsTwo()
+        {
+            string source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            Assert.Equal(2, Program.Main(new string[] { "epub", source, source, "book.epub" }));
+        }
+    }
+}
