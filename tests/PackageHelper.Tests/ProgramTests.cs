@@ -11,5 +11,12 @@ namespace PackageHelper.Tests
             string source = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
             Assert.Equal(2, Program.Main(new string[] { "epub", source, source, "book.epub" }));
         }
+
+        [Fact]
+        public void UnknownCommandOrSettingReturnsOne()
+        {
+            Assert.Equal(1, Program.Main(new string[0]));
+            Assert.Equal(1, Program.Main(new string[] { "epub", "in", "out", "book.epub", "colour=red" }));
+        }
     }
 }

@@ -1047,6 +1047,7 @@ namespace PackagerInternal
                 Directory.CreateDirectory(epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
             }
             FileUtility.CopyDirectory(sourceDir + "OEBPS/images", epubTempDir + "output" + "/" + "OEBPS" + "/" + "images", false);
+            CollectInteractiveAssetsToPath(epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
             
             // copy flow units and stylesheets to output/OEBPS            
             if(Directory.Exists(sourceDir + "OEBPS"))
