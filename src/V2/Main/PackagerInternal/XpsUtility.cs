@@ -98,6 +98,7 @@ namespace PackagerInternal
             tempDir = System.IO.Path.GetTempPath();
             xpsFile = xpsFilePath;
             compressionLevel = compression;
+            someImageHasAlpha = false;
             zipEntries = new Dictionary<uint, string>();
             imagesConverted = new Dictionary<string, string>();
             registeredFileTypes = new Dictionary<string, string>();
@@ -156,6 +157,10 @@ namespace PackagerInternal
             try
             {
                 Console.WriteLine("2. Extracting resources...");
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/"))
+                {
+                    FileUtility.DeleteDirectory(tempDir + "MirevexTemp/xpsTemp/");
+                }
                 ZipStorer zip = ZipStorer.Open(xpsFile, FileAccess.Read);
                 List<ZipStorer.ZipFileEntry> xps_parts = zip.ReadCentralDir();
                 // set encoding to UTF-8

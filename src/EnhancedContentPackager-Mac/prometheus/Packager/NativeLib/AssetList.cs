@@ -448,6 +448,7 @@ namespace PackagerInternal
             xpsUtility.RegisterFileType("jpg");
             xpsUtility.RegisterFileType("jpeg");
             xpsUtility.RegisterFileType("png");
+            xpsUtility.CompressXps();
 
             //All processing done, commit to Assets directory
             if (xpsFile.ToLower().Equals(destDir.ToLower() + destFileName.ToLower()) == false)
