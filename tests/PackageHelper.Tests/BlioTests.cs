@@ -1,8 +1,10 @@
+using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Text.RegularExpressions;
 using System.Xml;
 using Xunit;
 
@@ -60,16 +62,24 @@ namespace PackageHelper.Tests
             }
         }
 
-        // An XPS with its content types in two pieces, one TIFF under Resources/ and one page naming it.
-        private static string MakeXps(string folder, string image, byte[] tiff, string page)
+        // An XPS with its content types in two pieces (or one part), one TIFF under Resources/ and one page naming it.
+        private static string MakeXps(string folder, string image, byte[] tiff, string page, bool onePartTypes = false)
         {
             string xps = Path.Combine(folder, "book.xps");
+            string head = "<?xml version=\"1.0\" encoding=\"utf-8\"?>"
+                + "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"tif\" ContentType=\"image/tiff\" />";
+            string tail = "<Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\" /></Types>";
             using (ZipArchive zip = ZipFile.Open(xps, ZipArchiveMode.Create))
             {
-                AddEntry(zip, "[Content_Types].xml/[0].piece", System.Text.Encoding.UTF8.GetBytes("<?xml version=\"1.0\" encoding=\"utf-8\"?>"
-                    + "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\"><Default Extension=\"tif\" ContentType=\"image/tiff\" />"));
-                AddEntry(zip, "[Content_Types].xml/[1].last.piece", System.Text.Encoding.UTF8.GetBytes(
-                    "<Default Extension=\"fpage\" ContentType=\"application/vnd.ms-package.xps-fixedpage+xml\" /></Types>"));
+                if (onePartTypes)
+                {
+                    AddEntry(zip, "[Content_Types].xml", System.Text.Encoding.UTF8.GetBytes(head + tail));
+                }
+                else
+                {
+                    AddEntry(zip, "[Content_Types].xml/[0].piece", System.Text.Encoding.UTF8.GetBytes(head));
+                    AddEntry(zip, "[Content_Types].xml/[1].last.piece", System.Text.Encoding.UTF8.GetBytes(tail));
+                }
                 AddEntry(zip, "Resources/" + image, tiff);
                 AddEntry(zip, "Documents/1/Pages/" + page, System.Text.Encoding.UTF8.GetBytes(
                     "<FixedPage><Path><Path.Fill><ImageBrush ImageSource=\"/Resources/" + image + "\"/></Path.Fill></Path></FixedPage>"));
@@ -135,6 +145,13 @@ namespace PackageHelper.Tests
             return System.Text.Encoding.UTF8.GetString(parts[name]);
         }
 
+        private static XmlNodeList Overlays(Dictionary<string, byte[]> parts)
+        {
+            XmlDocument overlays = new XmlDocument();
+            overlays.LoadXml(Text(parts, Enhanced + "OverlayContent.xml"));
+            return overlays.SelectNodes("//EnhancedOverlayinfo");
+        }
+
         private static List<string> Under(Dictionary<string, byte[]> parts, string folder)
         {
             List<string> names = new List<string>();
@@ -187,9 +204,7 @@ namespace PackageHelper.Tests
             Assert.Equal("not really a video", Text(parts, Enhanced + video.GetAttribute("NavigateUri")));
             Assert.Contains(Enhanced + video.GetAttribute("CoverImageUri"), parts.Keys);
 
-            XmlDocument overlays = new XmlDocument();
-            overlays.LoadXml(Text(parts, Enhanced + "OverlayContent.xml"));
-            XmlNodeList overlayList = overlays.SelectNodes("//EnhancedOverlayinfo");
+            XmlNodeList overlayList = Overlays(parts);
             Assert.Equal(2, overlayList.Count);
             string slideshow = Text(parts, Enhanced + ((XmlElement)overlayList[0]).GetAttribute("NavigateUri"));
             List<string> slides = Under(parts, Enhanced + "OverlayAssets/Slideshow/");
@@ -229,9 +244,7 @@ namespace PackageHelper.Tests
             string source = MakeSource(MissingVideo + Url);
             Dictionary<string, byte[]> parts = Embed(source, MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage"));
             Assert.DoesNotContain(Enhanced + "VideoContent.xml", parts.Keys);
-            XmlDocument overlays = new XmlDocument();
-            overlays.LoadXml(Text(parts, Enhanced + "OverlayContent.xml"));
-            Assert.Equal(1, overlays.SelectNodes("//EnhancedOverlayinfo").Count);
+            Assert.Equal(1, Overlays(parts).Count);
         }
 
         [Fact]
@@ -241,6 +254,64 @@ namespace PackageHelper.Tests
             Dictionary<string, byte[]> parts = Embed(source, MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage"));
             Assert.Empty(Under(parts, Enhanced));
             Assert.Contains(KNFB + "Metadata.xml", parts.Keys);
+        }
+
+        [Fact]
+        public void ListedSlidesAreWrittenWhenTheLastPathIsMissing()
+        {
+            string source = MakeSource("<Asset Type=\"slideshow\" PageIndex=\"3\"><Path>{0}/slides/a.png</Path><Path>{0}/slides/b.png</Path>"
+                + "<Path>{0}/slides/gone.png</Path></Asset>");
+            Dictionary<string, byte[]> parts = Embed(source, MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage"));
+            string slideshow = Text(parts, Enhanced + ((XmlElement)Overlays(parts)[0]).GetAttribute("NavigateUri"));
+            Assert.DoesNotContain("#IMAGENAMES#", slideshow);
+            Assert.Equal(2, Regex.Matches(slideshow, "<img ").Count);
+        }
+
+        [Fact]
+        public void OnePartContentTypesIsRewrittenAndKept()
+        {
+            string source = MakeSource(Video);
+            Dictionary<string, byte[]> parts = Embed(source, MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage", true));
+            XmlDocument types = new XmlDocument();
+            types.LoadXml(Text(parts, "[Content_Types].xml"));
+            XmlNamespaceManager names = new XmlNamespaceManager(types.NameTable);
+            names.AddNamespace("t", "http://schemas.openxmlformats.org/package/2006/content-types");
+            Assert.Equal("image/jpeg", types.SelectSingleNode("//t:Default[@Extension='tif']/@ContentType", names).Value);
+            Assert.Equal("video/mp4", types.SelectSingleNode("//t:Default[@Extension='mp4']/@ContentType", names).Value);
+        }
+
+        [Fact]
+        public void FontsInAResourcesFolderAreKept()
+        {
+            string source = MakeSource(Url);
+            string xps = MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage");
+            using (ZipArchive zip = ZipFile.Open(xps, ZipArchiveMode.Update))
+            {
+                AddEntry(zip, "Resources/Fonts/font.odttf", System.Text.Encoding.UTF8.GetBytes("font data"));
+            }
+            Dictionary<string, byte[]> parts = Embed(source, xps);
+            Assert.Equal(new List<string> { "Resources/Fonts/font.odttf", "Resources/image1.jpg" }, Under(parts, "Resources/"));
+            Assert.Equal("font data", Text(parts, "Resources/Fonts/font.odttf"));
+        }
+
+        [Fact]
+        public void DamagedPageStopsTheJobBeforeThePackageChanges()
+        {
+            string source = MakeSource(Url);
+            string xps = MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage");
+            byte[] bytes = File.ReadAllBytes(xps);
+            int data = System.Text.Encoding.ASCII.GetString(bytes).IndexOf("Documents/1/Pages/1.fpage") + "Documents/1/Pages/1.fpage".Length;
+            for (int i = 0; i < 8; i++)
+            {
+                bytes[data + i] ^= 0xFF;   // the page's compressed data no longer inflates
+            }
+            File.WriteAllBytes(xps, bytes);
+            Assert.ThrowsAny<Exception>(() => Program.Main(new string[] { "blio", source, NewFolder(), "out.xps", xps }));
+            using (ZipArchive zip = ZipFile.OpenRead(xps))
+            {
+                Assert.NotEqual(0, zip.GetEntry("Documents/1/Pages/1.fpage").Length);
+                Assert.NotNull(zip.GetEntry("Resources/image1.tif"));
+            }
         }
     }
 }

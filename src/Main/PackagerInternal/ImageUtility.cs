@@ -80,9 +80,10 @@ namespace PackagerInternal
         }
         public static bool ConvertTiffToJpeg(string tiffFilePath, string newJpegFilePath, long compressionLevel)
         {
+            Image i = null;
             try
             {
-                Image i = Image.FromFile(tiffFilePath, true);
+                i = Image.FromFile(tiffFilePath, true);
                 ImageCodecInfo jpgEncoder = GetEncoderInfo("image/jpeg");
 
                 // Create an Encoder object based on the GUID
@@ -106,6 +107,10 @@ namespace PackagerInternal
             }
             catch (Exception)
             {
+                if (i != null)
+                {
+                    i.Dispose();
+                }
                 return false;
             }
         }
@@ -113,15 +118,20 @@ namespace PackagerInternal
 
         public static bool ConvertTiffToPng(string tiffFilePath, string newPngFilePath)
         {
+            Image i = null;
             try
             {
-                Image i = Image.FromFile(tiffFilePath, true);
+                i = Image.FromFile(tiffFilePath, true);
                 i.Save(newPngFilePath, ImageFormat.Png);
                 i.Dispose();    // always dispose this, else you'll get an 'Out of memory' exception
                 return true;
             }
             catch (Exception)
             {
+                if (i != null)
+                {
+                    i.Dispose();
+                }
                 return false;
             }
         }

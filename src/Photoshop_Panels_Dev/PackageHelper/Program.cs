@@ -31,7 +31,7 @@ namespace PackageHelper
             return 1;
         }
 
-        // name=value arguments after the fourth set the ePubSettings field of that name; null if one is not such a field
+        // name=value arguments after the fourth set the ePubSettings field of that name; null if one is not such a field or value
         private static ePubSettings ReadSettings(string[] args)
         {
             ePubSettings settings = new ePubSettings();
@@ -43,7 +43,14 @@ namespace PackageHelper
                 {
                     return null;
                 }
-                field.SetValue(settings, Convert.ChangeType(pair[1], field.FieldType, CultureInfo.InvariantCulture));
+                try
+                {
+                    field.SetValue(settings, Convert.ChangeType(pair[1], field.FieldType, CultureInfo.InvariantCulture));
+                }
+                catch (Exception)
+                {
+                    return null;
+                }
             }
             return settings;
         }
@@ -80,9 +87,10 @@ namespace PackageHelper
             try
             {
                 XmlSerializer xs = new XmlSerializer(typeof(AssetList));
-                TextReader reader = new StreamReader(sourceDir + "AssetList.xml", new UTF8Encoding(false));
-                assetList = (AssetList)xs.Deserialize(reader);
-                reader.Close();
+                using (TextReader reader = new StreamReader(sourceDir + "AssetList.xml", new UTF8Encoding(false)))
+                {
+                    assetList = (AssetList)xs.Deserialize(reader);
+                }
             }
             catch (Exception)
             {

@@ -103,9 +103,10 @@ namespace PackagerInternal
             try
             {
                 System.Text.UTF8Encoding utf8Encoder = new System.Text.UTF8Encoding(false);
-                TextReader tw = new StreamReader(assetListPath, utf8Encoder);
-                assetList = (AssetList)xs.Deserialize(tw);
-                tw.Close();
+                using (TextReader tw = new StreamReader(assetListPath, utf8Encoder))
+                {
+                    assetList = (AssetList)xs.Deserialize(tw);
+                }
             }
             catch (System.Exception)
             {
@@ -141,9 +142,10 @@ namespace PackagerInternal
             {
                 System.Text.UTF8Encoding utf8Encoder = new System.Text.UTF8Encoding(false);
                 xs = new System.Xml.Serialization.XmlSerializer(typeof(MediaTypes));
-                TextReader tw = new StreamReader(appDir + "MediaTypes.xml", utf8Encoder);
-                mediaTypes = (MediaTypes)xs.Deserialize(tw);
-                tw.Close();
+                using (TextReader tw = new StreamReader(appDir + "MediaTypes.xml", utf8Encoder))
+                {
+                    mediaTypes = (MediaTypes)xs.Deserialize(tw);
+                }
 
 
                 if (mediaTypes == null)
@@ -320,9 +322,10 @@ namespace PackagerInternal
                 try
                 {
                     xs = new System.Xml.Serialization.XmlSerializer(typeof(MetaDataReader));
-                    TextReader tw = new StreamReader(sourceDir + "OEBPS" + "/" + "Metadata.xml");
-                    metaData = (MetaDataReader)xs.Deserialize(tw);
-                    tw.Close();
+                    using (TextReader tw = new StreamReader(sourceDir + "OEBPS" + "/" + "Metadata.xml"))
+                    {
+                        metaData = (MetaDataReader)xs.Deserialize(tw);
+                    }
 
                     if (metaData != null)
                     {
@@ -864,27 +867,32 @@ namespace PackagerInternal
             string tempZipFilePath = epubTempDir + Path.GetFileName(destFileName);
             ZipStorer zp = ZipStorer.Create(tempZipFilePath, "");
             zp.EncodeUTF8 = true;
-            zp.AddFile(ZipStorer.Compression.Store, epubTempDir + "output" + "/" + "mimetype", "mimetype", "");
-
-            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/META-INF"))
+            try
             {
-                if (File.Exists(currentFile))
-                {
-                    zp.AddFile(ZipStorer.Compression.Store, currentFile, "META-INF" + "\\" + Path.GetFileName(currentFile), "");
-                }
-            }
+                zp.AddFile(ZipStorer.Compression.Store, epubTempDir + "output" + "/" + "mimetype", "mimetype", "");
 
-            foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/OEBPS"))
+                foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/META-INF"))
+                {
+                    if (File.Exists(currentFile))
+                    {
+                        zp.AddFile(ZipStorer.Compression.Store, currentFile, "META-INF" + "\\" + Path.GetFileName(currentFile), "");
+                    }
+                }
+
+                foreach (string currentFile in Directory.GetFileSystemEntries(epubTempDir + "output/OEBPS"))
+                {
+                    if (File.Exists(currentFile))
+                    {
+                        zp.AddFile(ZipStorer.Compression.Store, currentFile, "OEBPS" + "\\" + Path.GetFileName(currentFile), "");
+                    }
+                }
+
+                CopyImagesDir(zp, epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
+            }
+            finally
             {
-                if (File.Exists(currentFile))
-                {
-                    zp.AddFile(ZipStorer.Compression.Store, currentFile, "OEBPS" + "\\" + Path.GetFileName(currentFile), "");
-                }
+                zp.Close();
             }
-
-            CopyImagesDir(zp, epubTempDir + "output" + "/" + "OEBPS" + "/" + "images");
-
-            zp.Close();
             File.Copy(tempZipFilePath, destDir + destFileName, true);
         }
 
@@ -892,7 +900,7 @@ namespace PackagerInternal
         {
             string[] allFiles = Directory.GetFileSystemEntries(sourceDirectory);
             string basePath = "OEBPS\\images\\";
-            int index = sourceDirectory.IndexOf("OEBPS" + Path.DirectorySeparatorChar + "images");
+            int index = sourceDirectory.IndexOf("OEBPS/images");
             try
             {
                 basePath = sourceDirectory.Substring(index);                

@@ -199,6 +199,7 @@ namespace PackagerInternal
             {
                 Console.WriteLine(e.Message);
                 Console.WriteLine("Unable to open package!");
+                throw;
             }
         }
 
@@ -224,7 +225,7 @@ namespace PackagerInternal
         {
             if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
+                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Resources", "*", SearchOption.AllDirectories);
 
                 foreach (string imageFileName in fileSystemEntries)
                 {
@@ -243,7 +244,7 @@ namespace PackagerInternal
             Console.WriteLine("3. Compressing resources...");
             if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
+                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Resources", "*", SearchOption.AllDirectories);
 
                 foreach (string imageFileName in fileSystemEntries)
                 {
@@ -301,12 +302,13 @@ namespace PackagerInternal
         {
             Console.WriteLine("4. Modifying xps mappings...");
 
-            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") || File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
             {
                 UTF8Encoding utf8 = new UTF8Encoding(false); // mark as not requiring Preamble
 
-                // for files in [Content_Types].xml
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                // for files in [Content_Types].xml, or the one part it is
+                string[] fileSystemEntries = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") ? new string[] { tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml" }
+                    : Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 foreach (string currentFile in fileSystemEntries)
                 {
                     StreamReader sr = new StreamReader(currentFile, utf8);
@@ -316,7 +318,7 @@ namespace PackagerInternal
                     {
                         string replaceFrom = imageMapping.Key;
                         string replaceTo = imageMapping.Value;
-                        content = Regex.Replace(content, replaceFrom, replaceTo);
+                        content = content.Replace("/" + replaceFrom, "/" + replaceTo);
                     }
 
                     if (someImageHasAlpha)
@@ -352,7 +354,7 @@ namespace PackagerInternal
                     {
                         string replaceFrom = imageMapping.Key;
                         string replaceTo = imageMapping.Value;
-                        content = Regex.Replace(content, replaceFrom, replaceTo);
+                        content = content.Replace("/" + replaceFrom, "/" + replaceTo);
                     }
 
                     // write content to file
@@ -407,64 +409,70 @@ namespace PackagerInternal
             Console.WriteLine("6. Adding latest resources to xps...");
             ZipStorer zip = ZipStorer.Open(xpsFile, FileAccess.Write);
             zip.EncodeUTF8 = true;
-
-            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
+            try
             {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
-                
-                foreach (string imageFileName in fileSystemEntries)
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
                 {
-                    zip.AddFile(ZipStorer.Compression.Store, imageFileName, "[Content_Types].xml/"+Path.GetFileName(imageFileName), "");
+                    string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                
+                    foreach (string imageFileName in fileSystemEntries)
+                    {
+                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "[Content_Types].xml/"+Path.GetFileName(imageFileName), "");
+                    }
                 }
-            }
-            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
-            {
-                string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/Resources");
-                
-                foreach (string imageFileName in fileSystemEntries)
+                else if (File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
                 {
-                    zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Resources/" + Path.GetFileName(imageFileName), "");
+                    zip.AddFile(ZipStorer.Compression.Store, tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml", "[Content_Types].xml", "");
+                }
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
+                {
+                    string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Resources", "*", SearchOption.AllDirectories);
+                
+                    foreach (string imageFileName in fileSystemEntries)
+                    {
+                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Resources/" + imageFileName.Substring((tempDir + "MirevexTemp/xpsTemp/Resources/").Length), "");
                     
+                    }
                 }
-            }
             
             
-            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages"))
-            {
-                // add pages
-                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages","*",SearchOption.TopDirectoryOnly);
-                foreach (string imageFileName in fileSystemEntries)
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages"))
                 {
+                    // add pages
+                    string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages","*",SearchOption.TopDirectoryOnly);
+                    foreach (string imageFileName in fileSystemEntries)
+                    {
 
-                    zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/" + Path.GetFileName(imageFileName), "");
+                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/" + Path.GetFileName(imageFileName), "");
+                    }
+                }
+                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels"))
+                {
+                    // add pages rels
+                    string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels", "*", SearchOption.TopDirectoryOnly);
+                    foreach (string imageFileName in fileSystemEntries)
+                    {
+                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/_rels/" + Path.GetFileName(imageFileName), "");
+                    }
+                }
+
+                foreach (KeyValuePair<string, string> imagePart in packageParts)
+                {
+                    try
+                    {
+                        string filePath = imagePart.Key;
+                        string fileNameInZip = imagePart.Value;
+                        zip.AddFile(ZipStorer.Compression.Store, filePath, fileNameInZip, "");
+                    }
+                    catch (Exception)
+                    { 
+                    }
                 }
             }
-            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels"))
+            finally
             {
-                // add pages rels
-                string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels", "*", SearchOption.TopDirectoryOnly);
-                foreach (string imageFileName in fileSystemEntries)
-                {
-                    zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/_rels/" + Path.GetFileName(imageFileName), "");
-                }
+                zip.Close();
             }
-
-            foreach (KeyValuePair<string, string> imagePart in packageParts)
-            {
-                try
-                {
-                    string filePath = imagePart.Key;
-                    string fileNameInZip = imagePart.Value;
-                    zip.AddFile(ZipStorer.Compression.Store, filePath, fileNameInZip, "");
-                }
-                catch (Exception)
-                { 
-                }
-            }
-
-            
-
-            zip.Close();
         }
         private void AddPartInfoToContentTypesXml()
         {
@@ -477,6 +485,14 @@ namespace PackagerInternal
                 string newLastPieceTempFile = "";
 
                 bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                if (xmlMappingExists)
+                {
+                    foreach (KeyValuePair<string, string> contentPart in registeredFileTypes)
+                    {
+                        FileUtility.ReplaceInFile(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml", "</Types>",
+                            "<Default Extension=\"" + contentPart.Key + "\" ContentType=\"" + contentPart.Value + "\" /></Types>");
+                    }
+                }
                 if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
                 {
                     string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");

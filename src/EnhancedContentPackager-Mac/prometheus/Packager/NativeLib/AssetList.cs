@@ -119,7 +119,7 @@ namespace PackagerInternal
                 foreach (string assetPath in item.path)
                 {
                     i++;
-                    if (i > 1 && (item.type.ToLower() == "video" || item.type.ToLower() == "url" || item.type.ToLower() == "html"))
+                    if (i > 1 && (item.type.ToLower() == "video" || item.type.ToLower() == "url" || item.type.ToLower() == "embedded html"))
                     {
                         continue; // Process only the first path of videos, urls and html.
                     }
@@ -220,10 +220,9 @@ namespace PackagerInternal
                                     string renamedimage = randNames[assetPath].ToString() + Path.GetExtension(assetPath);
                                     File.Copy(assetPath, assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + "/" + renamedimage, true);
                                     imageRefs += "<a href=\"#\"><img src=\"" + slideShowFolder + "/" + renamedimage + "\" title=\"\"/></a>";
-                                    if (i == count)
-                                    {
-                                        FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", "#IMAGENAMES#", imageRefs);
-                                    }
+                                    // Written anew with each image, so that a later path that is missing or fails still leaves the images before it.
+                                    File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/SlideViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", true);
+                                    FileUtility.ReplaceInFile(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", "#IMAGENAMES#", imageRefs);
                                 }
                             }
                             catch (Exception)
@@ -650,6 +649,7 @@ namespace PackagerInternal
                     catch (Exception e)
                     {
                         Console.Error.WriteLine(e.Message);
+                        return 10;
                     }
 
                 }
