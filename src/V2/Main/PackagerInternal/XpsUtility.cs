@@ -487,11 +487,12 @@ namespace PackagerInternal
                 bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 if (xmlMappingExists)
                 {
+                    string defaults = "";
                     foreach (KeyValuePair<string, string> contentPart in registeredFileTypes)
                     {
-                        FileUtility.ReplaceInFile(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml", "</Types>",
-                            "<Default Extension=\"" + contentPart.Key + "\" ContentType=\"" + contentPart.Value + "\" /></Types>");
+                        defaults += "<Default Extension=\"" + contentPart.Key + "\" ContentType=\"" + contentPart.Value + "\" />";
                     }
+                    FileUtility.ReplaceInFile(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml", "</Types>", defaults + "</Types>");
                 }
                 if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
                 {

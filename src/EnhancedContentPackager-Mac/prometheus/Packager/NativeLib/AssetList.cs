@@ -115,7 +115,6 @@ namespace PackagerInternal
                 slideShowFolder = "";
                 imageRefs = "";
                 int i = 0;
-                int count = item.path.Length;
                 foreach (string assetPath in item.path)
                 {
                     i++;
@@ -215,7 +214,6 @@ namespace PackagerInternal
                                     if (!File.Exists(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html"))
                                     {
                                         Directory.CreateDirectory(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder);
-                                        File.Copy(assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/SlideViewer.html", assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + ".html", true);
                                     }
                                     string renamedimage = randNames[assetPath].ToString() + Path.GetExtension(assetPath);
                                     File.Copy(assetPath, assetTempDir + "KNFB/EnhancedContent/OverlayAssets/Slideshow/" + slideShowFolder + "/" + renamedimage, true);
