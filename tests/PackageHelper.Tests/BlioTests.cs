@@ -281,6 +281,30 @@ namespace PackageHelper.Tests
         }
 
         [Fact]
+        public void EmbeddingAgainDeclaresEachFileTypeOnce()
+        {
+            string source = MakeSource(Video);
+            string xps = MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage", true);
+            Embed(source, xps);
+            string types = Text(Embed(source, xps), "[Content_Types].xml");   // the package was changed in place: embed into it again
+            foreach (string extension in new string[] { "tif", "xml", "jpg", "png", "mp4" })
+            {
+                Assert.Single(Regex.Matches(types, "Extension=\"" + extension + "\""));
+            }
+        }
+
+        [Fact]
+        public void FlowFolderIsFoundBelowAFolderEndingInFlow()
+        {
+            string source = Path.Combine(MakeSource(Url), "CashFlow");
+            Directory.CreateDirectory(Path.Combine(source, "Flow"));
+            File.WriteAllText(Path.Combine(source, "Flow", "Flow_0.xml"), "<Flow/>");
+            File.Copy(Path.Combine(Directory.GetParent(source).FullName, "AssetList.xml"), Path.Combine(source, "AssetList.xml"));
+            Dictionary<string, byte[]> parts = Embed(source, MakeXps(source, "image1.tif", OpaqueTiff(source), "1.fpage"));
+            Assert.Equal(new List<string> { KNFB + "Flow/Flow_0.xml" }, Under(parts, KNFB + "Flow"));
+        }
+
+        [Fact]
         public void FontsInAResourcesFolderAreKept()
         {
             string source = MakeSource(Url);

@@ -92,9 +92,10 @@ namespace PackageHelper
                     assetList = (AssetList)xs.Deserialize(reader);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
-                assetList = new AssetList();
+                Console.Error.WriteLine(e.Message);
+                return 2;
             }
             assetList.sourceDir = sourceDir;
             assetList.destDir = WithSeparator(args[2]);

@@ -108,9 +108,10 @@ namespace PackagerInternal
                     assetList = (AssetList)xs.Deserialize(tw);
                 }
             }
-            catch (System.Exception)
+            catch (System.Exception e)
             {
-                assetList = new AssetList();
+                Console.Error.WriteLine(e.Message);
+                return 2;
             }
 
             assetList.sourceDir = sourceDir;

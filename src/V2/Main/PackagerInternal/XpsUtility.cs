@@ -485,6 +485,21 @@ namespace PackagerInternal
                 string newLastPieceTempFile = "";
 
                 bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                // a file type that the package declares already is not declared twice
+                string declaredTypes = "";
+                string[] typeParts = xmlMappingExists ? new string[] { tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml" }
+                    : Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") ? Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") : new string[0];
+                foreach (string typePart in typeParts)
+                {
+                    declaredTypes += File.ReadAllText(typePart);
+                }
+                foreach (string fileExtension in new List<string>(registeredFileTypes.Keys))
+                {
+                    if (declaredTypes.IndexOf("Extension=\"" + fileExtension + "\"", StringComparison.OrdinalIgnoreCase) >= 0)
+                    {
+                        registeredFileTypes.Remove(fileExtension);
+                    }
+                }
                 if (xmlMappingExists)
                 {
                     string defaults = "";

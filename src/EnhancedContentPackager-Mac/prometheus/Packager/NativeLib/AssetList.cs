@@ -352,14 +352,14 @@ namespace PackagerInternal
                     {
                         continue;
                     }
-                    int i = flowFile.IndexOf("Flow" + Path.DirectorySeparatorChar);
+                    int i = flowFile.IndexOf("Flow" + Path.DirectorySeparatorChar, sourceDir.Length);
                     try
                     {
                         string result = flowFile.Substring(i);
                         xpsUtility.AddFile(flowFile,
                             "Documents\\1\\Other\\KNFB\\" + result, "");
                     }
-                    catch (Exception) { }
+                    catch (Exception) { Console.Error.WriteLine("Failed to add: " + flowFile); }
                 }
             }
             if (File.Exists(sourceDir + "SpineArt.jpg") == true)
@@ -389,6 +389,7 @@ namespace PackagerInternal
                     if (ImageUtility.IsImageFile(thumbnail))
                     {
                         thumbsCount++;
+                        xpsUtility.RegisterFileType(Path.GetExtension(thumbnail).TrimStart(new char[] { '.' }));
                         xpsUtility.AddFile(thumbnail, "Documents\\1\\Metadata\\" + Path.GetFileName(thumbnail),
                             "<Override PartName=\"/Documents/1/Metadata/" + Path.GetFileName(thumbnail) + "\" ContentType=\"image/jpeg\" />");
                     }
@@ -437,7 +438,7 @@ namespace PackagerInternal
                         xpsUtility.AddFile(kNFBFile,
                             "Documents\\1\\Other\\" + result, "");
                     }
-                    catch (Exception) { }
+                    catch (Exception) { Console.Error.WriteLine("Failed to add: " + kNFBFile); }
                 }
             }
 
