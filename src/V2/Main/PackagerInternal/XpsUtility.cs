@@ -221,6 +221,20 @@ namespace PackagerInternal
             }
         }
 
+        // the extracted [Content_Types].xml: the one part it is, or the pieces in its folder
+        private static string[] GetContentTypesParts()
+        {
+            if (File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
+            {
+                return new string[] { tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml" };
+            }
+            if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
+            {
+                return Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+            }
+            return new string[0];
+        }
+
         private void CheckIfAnyImageHasAlpha()
         {
             if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
@@ -307,8 +321,7 @@ namespace PackagerInternal
                 UTF8Encoding utf8 = new UTF8Encoding(false); // mark as not requiring Preamble
 
                 // for files in [Content_Types].xml, or the one part it is
-                string[] fileSystemEntries = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") ? new string[] { tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml" }
-                    : Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
+                string[] fileSystemEntries = GetContentTypesParts();
                 foreach (string currentFile in fileSystemEntries)
                 {
                     StreamReader sr = new StreamReader(currentFile, utf8);
@@ -487,9 +500,7 @@ namespace PackagerInternal
                 bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 // a file type that the package declares already is not declared twice
                 string declaredTypes = "";
-                string[] typeParts = xmlMappingExists ? new string[] { tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml" }
-                    : Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") ? Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml") : new string[0];
-                foreach (string typePart in typeParts)
+                foreach (string typePart in GetContentTypesParts())
                 {
                     declaredTypes += File.ReadAllText(typePart);
                 }
