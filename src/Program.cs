@@ -72,7 +72,7 @@ namespace PackageHelper
             packager.CreateBookCover();
             packager.CreateContentOPF(settings);
             packager.GenerateEpubFile();
-            packager.DeleteComponenets();
+            packager.DeleteComponents();
             return 0;
         }
 

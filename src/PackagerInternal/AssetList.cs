@@ -66,7 +66,7 @@ namespace PackagerInternal
                 {
                     return;
                 }
-                Asset[] items = (Asset[])value;
+                Asset[] items = value;
                 listAssets.Clear();
                 foreach (Asset item in items)
                 {
@@ -531,7 +531,6 @@ namespace PackagerInternal
                 XmlAttribute overlayInfoIdAttr = doc.CreateAttribute("EnhancedOverlayinfoID"); overlayInfoIdAttr.InnerText = lastOverlayId; newEnhancedOverlayInfo.Attributes.Append(overlayInfoIdAttr);
                 XmlAttribute visualStateAttr = doc.CreateAttribute("VisualState"); visualStateAttr.InnerText = "Visible"; newEnhancedOverlayInfo.Attributes.Append(visualStateAttr);
                 doc.DocumentElement.FirstChild.AppendChild(newEnhancedOverlayInfo);
-                XmlWriterSettings settings = new XmlWriterSettings();
                 XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB/EnhancedContent/OverlayContent.xml",
                     utf8WithoutBom);
                 xtw.Formatting = Formatting.Indented;
@@ -592,17 +591,16 @@ namespace PackagerInternal
                 XmlDocument doc = new XmlDocument();
                 doc.Load(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml");
                 lastVideoId = doc.GetElementsByTagName("Videoinfo").Count.ToString();
-                XmlElement newEnhancedOverlayInfo = doc.CreateElement("Videoinfo");
-                XmlAttribute pageNoAttr = doc.CreateAttribute("Page"); pageNoAttr.InnerText = pageNo.ToString(); newEnhancedOverlayInfo.Attributes.Append(pageNoAttr);
-                XmlAttribute displayRegionLeftAttr = doc.CreateAttribute("DisplayRegionLeft"); displayRegionLeftAttr.InnerText = displayRegionX.ToString(); newEnhancedOverlayInfo.Attributes.Append(displayRegionLeftAttr);
-                XmlAttribute displayRegionTopAttr = doc.CreateAttribute("DisplayRegionTop"); displayRegionTopAttr.InnerText = displayRegionY.ToString(); newEnhancedOverlayInfo.Attributes.Append(displayRegionTopAttr);
-                XmlAttribute displayRegionWidthAttr = doc.CreateAttribute("DisplayRegionWidth"); displayRegionWidthAttr.InnerText = displayRegionWidth.ToString(); newEnhancedOverlayInfo.Attributes.Append(displayRegionWidthAttr);
-                XmlAttribute displayRegionHeightAttr = doc.CreateAttribute("DisplayRegionHeight"); displayRegionHeightAttr.InnerText = displayRegionHeight.ToString(); newEnhancedOverlayInfo.Attributes.Append(displayRegionHeightAttr);
-                XmlAttribute navigateUriAttr = doc.CreateAttribute("NavigateUri"); navigateUriAttr.InnerText = assetPath; newEnhancedOverlayInfo.Attributes.Append(navigateUriAttr);
-                XmlAttribute videoinfoIdAttr = doc.CreateAttribute("VideoinfoID"); videoinfoIdAttr.InnerText = lastVideoId; newEnhancedOverlayInfo.Attributes.Append(videoinfoIdAttr);
-                XmlAttribute coverImageUriAttr = doc.CreateAttribute("CoverImageUri"); coverImageUriAttr.InnerText = previewImage; newEnhancedOverlayInfo.Attributes.Append(coverImageUriAttr);
-                doc.DocumentElement.FirstChild.AppendChild(newEnhancedOverlayInfo);
-                XmlWriterSettings settings = new XmlWriterSettings();
+                XmlElement newVideoInfo = doc.CreateElement("Videoinfo");
+                XmlAttribute pageNoAttr = doc.CreateAttribute("Page"); pageNoAttr.InnerText = pageNo.ToString(); newVideoInfo.Attributes.Append(pageNoAttr);
+                XmlAttribute displayRegionLeftAttr = doc.CreateAttribute("DisplayRegionLeft"); displayRegionLeftAttr.InnerText = displayRegionX.ToString(); newVideoInfo.Attributes.Append(displayRegionLeftAttr);
+                XmlAttribute displayRegionTopAttr = doc.CreateAttribute("DisplayRegionTop"); displayRegionTopAttr.InnerText = displayRegionY.ToString(); newVideoInfo.Attributes.Append(displayRegionTopAttr);
+                XmlAttribute displayRegionWidthAttr = doc.CreateAttribute("DisplayRegionWidth"); displayRegionWidthAttr.InnerText = displayRegionWidth.ToString(); newVideoInfo.Attributes.Append(displayRegionWidthAttr);
+                XmlAttribute displayRegionHeightAttr = doc.CreateAttribute("DisplayRegionHeight"); displayRegionHeightAttr.InnerText = displayRegionHeight.ToString(); newVideoInfo.Attributes.Append(displayRegionHeightAttr);
+                XmlAttribute navigateUriAttr = doc.CreateAttribute("NavigateUri"); navigateUriAttr.InnerText = assetPath; newVideoInfo.Attributes.Append(navigateUriAttr);
+                XmlAttribute videoinfoIdAttr = doc.CreateAttribute("VideoinfoID"); videoinfoIdAttr.InnerText = lastVideoId; newVideoInfo.Attributes.Append(videoinfoIdAttr);
+                XmlAttribute coverImageUriAttr = doc.CreateAttribute("CoverImageUri"); coverImageUriAttr.InnerText = previewImage; newVideoInfo.Attributes.Append(coverImageUriAttr);
+                doc.DocumentElement.FirstChild.AppendChild(newVideoInfo);
                 XmlTextWriter xtw = new XmlTextWriter(assetTempDir + "KNFB/EnhancedContent/VideoContent.xml",
                     utf8WithoutBom);
                 xtw.Formatting = Formatting.Indented;

@@ -67,7 +67,7 @@ namespace PackagerInternal
             try
             {
                 //Get Installation path/current image path
-                appDir = Path.GetDirectoryName((Assembly.GetExecutingAssembly().Location)) + "/";
+                appDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "/";
 
                 baseTempDir = Path.GetTempPath() + "QuarkEpubTemp" + "/";
                 epubTempDir = baseTempDir + Path.GetFileNameWithoutExtension(Path.GetRandomFileName()) + "/";
@@ -125,7 +125,7 @@ namespace PackagerInternal
             return 0;
         }
 
-        public void DeleteComponenets()
+        public void DeleteComponents()
         {
             TearDownEpubTempDir();
         }
@@ -734,7 +734,7 @@ namespace PackagerInternal
 
                         string href = FileUtility.GetRelativePath(file, "" + epubTempDir + "output" + "/" + "OEBPS" + "/");
                         
-                        if (fileName.StartsWith("Flow_".ToLower()) && fileName.EndsWith("xhtml".ToLower()))
+                        if (fileName.StartsWith(PackagerConstants.kContentFilePrefix.ToLower()) && fileName.EndsWith(PackagerConstants.kContentFileExtension))
                         {
                             numberOfPages++;
                             idString = Path.GetFileNameWithoutExtension(file);
@@ -759,8 +759,8 @@ namespace PackagerInternal
                             writer.WriteString(currentMimeType);
                             writer.WriteEndAttribute();
                             if ((ePubsetting.version > 2) 
-                                        && fileName.StartsWith("Flow_".ToLower()) 
-                                        && fileName.EndsWith("xhtml".ToLower()))
+                                        && fileName.StartsWith(PackagerConstants.kContentFilePrefix.ToLower()) 
+                                        && fileName.EndsWith(PackagerConstants.kContentFileExtension))
                             {
                                 if (FileUtility.FindInFile(file, "<svg")){
                                     writer.WriteAttributeString("properties", "svg scripted");       
@@ -816,7 +816,7 @@ namespace PackagerInternal
                     {
                         writer.WriteStartElement("itemref");
                         writer.WriteStartAttribute("idref");
-                        writer.WriteString("Flow_" + i.ToString());
+                        writer.WriteString(PackagerConstants.kContentFilePrefix + i.ToString());
                         writer.WriteEndAttribute();
 
                         if (isBlankPageRequired)
@@ -963,7 +963,7 @@ namespace PackagerInternal
 			string[] deDupedAssetList = (string[])(tmp.ToArray(typeof(string)));
  
  
-            ArrayList e = new ArrayList(qxpAssets);
+            ArrayList updatedAssets = new ArrayList(qxpAssets);
             foreach (string asset in deDupedAssetList) {
                 string newName = Path.GetFileNameWithoutExtension(Path.GetRandomFileName());
                 string ext = Path.GetExtension(asset);
@@ -990,9 +990,9 @@ namespace PackagerInternal
                         }
                     }
                     if (wasFound) {
-                        //now need to save this change back into the e array of assets (which is then used as qxpAssets array).
-                        for (int i=0; i<e.Count;i++) {
-                            Asset anAsset = (Asset)e[i];
+                        //now need to save this change back into the updatedAssets array (which is then used as qxpAssets array).
+                        for (int i=0; i<updatedAssets.Count;i++) {
+                            Asset anAsset = (Asset)updatedAssets[i];
                             if (anAsset.boxID.Equals(interactiveBoxKey)) {
                                 anAsset.path = (string[])(originalAssetArray.ToArray(typeof(string)));
                             }
@@ -1000,7 +1000,7 @@ namespace PackagerInternal
                     }   
                 }
             }
-            qxpAssets = (Asset[])(e.ToArray(typeof(Asset)));
+            qxpAssets = (Asset[])(updatedAssets.ToArray(typeof(Asset)));
         }
         private string[] AssetPathsForBoxID(string boxID) {
             if (boxID == null || boxID.Length < 1) {
@@ -1026,8 +1026,6 @@ namespace PackagerInternal
                     if (type == ePubHTMLParser.eMediaType.kVideo) {
                         //special case.. need source 
 					    Hashtable parms = new Hashtable();
-					    StringBuilder sb = new StringBuilder(epubTempDir + "output" + "/" + "OEBPS" + "/");
-                        sb.Append(assets[0]);
                         parms.Add(ePubHTMLParser.ePropertyNames.kElementSource, assets[0]);
 					    html.UpdateVideoTagAttributesForBoxID(parms, box);
                     } else {
@@ -1064,7 +1062,7 @@ namespace PackagerInternal
                 foreach (string fileName in Directory.GetFileSystemEntries(sourceDir + "OEBPS"))
                 {
                     String filePart = Path.GetFileName(fileName);
-                    if (filePart.StartsWith("Flow_") && filePart.EndsWith("xhtml"))
+                    if (filePart.StartsWith(PackagerConstants.kContentFilePrefix) && filePart.EndsWith(PackagerConstants.kContentFileExtension))
                     {
                         String newPath = epubTempDir + "output" + "/" + "OEBPS" + "/" + Path.GetFileName(fileName);
                         File.Copy(fileName, newPath, true);
@@ -1072,7 +1070,7 @@ namespace PackagerInternal
                             this.UpdateInteractiveAssetsInFileAtPath(newPath); 
                         }
                     }
-                    else if (filePart.EndsWith("css"))
+                    else if (filePart.EndsWith(PackagerConstants.kCSSFileExtension))
                     {
                         String newPath = epubTempDir + "output" + "/" + "OEBPS" + "/" + Path.GetFileName(fileName);
                         File.Copy(fileName, newPath, true);

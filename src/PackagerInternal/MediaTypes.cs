@@ -25,7 +25,7 @@ namespace PackagerInternal
             set
             {
                 if (value == null) return;
-                Media[] types = (Media[])value;
+                Media[] types = value;
                 this.mediaTypeList.Clear();
                 foreach (Media c in types)
                     this.mediaTypeList.Add(c);

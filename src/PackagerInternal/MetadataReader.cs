@@ -91,7 +91,7 @@ namespace PackagerInternal
             set
             {
                 if (value == null) return;
-                Subject[] subjects = (Subject[])value;
+                Subject[] subjects = value;
                 this.bookSubjectList.Clear();
                 foreach (Subject c in subjects)
                     this.bookSubjectList.Add(c);

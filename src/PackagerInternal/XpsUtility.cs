@@ -428,9 +428,9 @@ namespace PackagerInternal
                 {
                     string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
                 
-                    foreach (string imageFileName in fileSystemEntries)
+                    foreach (string pieceFileName in fileSystemEntries)
                     {
-                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "[Content_Types].xml/"+Path.GetFileName(imageFileName), "");
+                        zip.AddFile(ZipStorer.Compression.Store, pieceFileName, "[Content_Types].xml/"+Path.GetFileName(pieceFileName), "");
                     }
                 }
                 else if (File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
@@ -453,28 +453,28 @@ namespace PackagerInternal
                 {
                     // add pages
                     string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages","*",SearchOption.TopDirectoryOnly);
-                    foreach (string imageFileName in fileSystemEntries)
+                    foreach (string pageFileName in fileSystemEntries)
                     {
 
-                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/" + Path.GetFileName(imageFileName), "");
+                        zip.AddFile(ZipStorer.Compression.Store, pageFileName, "Documents/1/Pages/" + Path.GetFileName(pageFileName), "");
                     }
                 }
                 if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels"))
                 {
                     // add pages rels
                     string[] fileSystemEntries = Directory.GetFiles(tempDir + "MirevexTemp/xpsTemp/Documents/1/Pages/_rels", "*", SearchOption.TopDirectoryOnly);
-                    foreach (string imageFileName in fileSystemEntries)
+                    foreach (string relsFileName in fileSystemEntries)
                     {
-                        zip.AddFile(ZipStorer.Compression.Store, imageFileName, "Documents/1/Pages/_rels/" + Path.GetFileName(imageFileName), "");
+                        zip.AddFile(ZipStorer.Compression.Store, relsFileName, "Documents/1/Pages/_rels/" + Path.GetFileName(relsFileName), "");
                     }
                 }
 
-                foreach (KeyValuePair<string, string> imagePart in packageParts)
+                foreach (KeyValuePair<string, string> packagePart in packageParts)
                 {
                     try
                     {
-                        string filePath = imagePart.Key;
-                        string fileNameInZip = imagePart.Value;
+                        string filePath = packagePart.Key;
+                        string fileNameInZip = packagePart.Value;
                         zip.AddFile(ZipStorer.Compression.Store, filePath, fileNameInZip, "");
                     }
                     catch (Exception)
@@ -494,7 +494,7 @@ namespace PackagerInternal
             if ((packageParts != null) && (packageParts.Count > 0))
             {
                 string pattern = @"\[(\d+)\]\.last\.piece";
-                string newFilterTempFile = "";
+                string newPieceTempFile = "";
                 string newLastPieceTempFile = "";
 
                 bool xmlMappingExists = File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
@@ -547,25 +547,25 @@ namespace PackagerInternal
                                     UInt32.TryParse(g.ToString(), out piece_number);
                                     last_piece_number = piece_number+1;
                                     
-                                    newFilterTempFile = "[" + piece_number + "].piece";
+                                    newPieceTempFile = "[" + piece_number + "].piece";
                                     newLastPieceTempFile = "[" + last_piece_number + "].last.piece";
 
 
-                                    Console.WriteLine("New file is: " + newFilterTempFile);
+                                    Console.WriteLine("New file is: " + newPieceTempFile);
                                     Console.WriteLine("New last piece is: " + newLastPieceTempFile);
 
-                                    File.Copy((String)fileEntryName, Path.GetDirectoryName(fileEntryName) + "/" + newLastPieceTempFile,true);
-                                    File.Delete((String)fileEntryName);
+                                    File.Copy(fileEntryName, Path.GetDirectoryName(fileEntryName) + "/" + newLastPieceTempFile,true);
+                                    File.Delete(fileEntryName);
 
                                     // Last add new piece reference
                                     // delete temp file if it already exists
-                                    if (File.Exists(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile))
+                                    if (File.Exists(Path.GetDirectoryName(fileEntryName) + "/" + newPieceTempFile))
                                     {
-                                        File.Delete(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile);
+                                        File.Delete(Path.GetDirectoryName(fileEntryName) + "/" + newPieceTempFile);
                                     }
 
                                     // create new temp file
-                                    TextWriter tw = new StreamWriter(Path.GetDirectoryName(fileEntryName) + "/" + newFilterTempFile,true,utf8);
+                                    TextWriter tw = new StreamWriter(Path.GetDirectoryName(fileEntryName) + "/" + newPieceTempFile,true,utf8);
                                     
                                     foreach (KeyValuePair<string, string> contentPart in registeredFileTypes)
                                     {
