@@ -97,7 +97,7 @@ namespace System.IO.Compression
         {
             foreach (ZipFileEntry zfe in zfes)
             {
-                zip.zipFile.Delete(zfe.FilenameInZip);
+                zip.zipFile.Delete(zip.zipFile.GetEntry(zfe.FilenameInZip)); // by entry, as deleting by name misses a folder entry
             }
             return true;
         }

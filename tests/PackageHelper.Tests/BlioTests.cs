@@ -62,7 +62,7 @@ namespace PackageHelper.Tests
             }
         }
 
-        // An XPS with its content types in two pieces (or one part), one TIFF under Resources/ and one page naming it.
+        // An XPS with its content types in two pieces (or one part), one TIFF under Resources/ (with a folder entry, as zip tools write) and one page naming it.
         private static string MakeXps(string folder, string image, byte[] tiff, string page, bool onePartTypes = false)
         {
             string xps = Path.Combine(folder, "book.xps");
@@ -80,6 +80,7 @@ namespace PackageHelper.Tests
                     AddEntry(zip, "[Content_Types].xml/[0].piece", System.Text.Encoding.UTF8.GetBytes(head));
                     AddEntry(zip, "[Content_Types].xml/[1].last.piece", System.Text.Encoding.UTF8.GetBytes(tail));
                 }
+                zip.CreateEntry("Resources/");
                 AddEntry(zip, "Resources/" + image, tiff);
                 AddEntry(zip, "Documents/1/Pages/" + page, System.Text.Encoding.UTF8.GetBytes(
                     "<FixedPage><Path><Path.Fill><ImageBrush ImageSource=\"/Resources/" + image + "\"/></Path.Fill></Path></FixedPage>"));
