@@ -424,18 +424,9 @@ namespace PackagerInternal
             zip.EncodeUTF8 = true;
             try
             {
-                if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
+                foreach (string typePart in GetContentTypesParts())
                 {
-                    string[] fileSystemEntries = Directory.GetFileSystemEntries(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml");
-                
-                    foreach (string pieceFileName in fileSystemEntries)
-                    {
-                        zip.AddFile(ZipStorer.Compression.Store, pieceFileName, "[Content_Types].xml/"+Path.GetFileName(pieceFileName), "");
-                    }
-                }
-                else if (File.Exists(tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml"))
-                {
-                    zip.AddFile(ZipStorer.Compression.Store, tempDir + "MirevexTemp/xpsTemp/[Content_Types].xml", "[Content_Types].xml", "");
+                    zip.AddFile(ZipStorer.Compression.Store, typePart, typePart.Substring((tempDir + "MirevexTemp/xpsTemp/").Length), "");
                 }
                 if (Directory.Exists(tempDir + "MirevexTemp/xpsTemp/Resources"))
                 {
